@@ -1,0 +1,46 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace CyneVan
+{
+    public class GeneralEncryptionHelper
+    {
+        private const string Key = "BASE64_AES256_KEY_PLACEHOLDER";
+        private const string IvBase64 = "BASE64_AES_IV_PLACEHOLDER";
+
+        public static String Encrypt(String plainText)
+        {
+            var aesCryptoServiceProvider = CreateAesCryptoServiceProvider();
+            var clearBytes = Encoding.Unicode.GetBytes(plainText);
+            using (var cryptoTransform = aesCryptoServiceProvider.CreateEncryptor())
+            {
+                return Convert.ToBase64String(cryptoTransform.TransformFinalBlock(clearBytes, 0, clearBytes.Length));
+            }
+        }
+
+        public static String Decrypt(String encryptedText)
+        {
+            var aesCryptoServiceProvider = CreateAesCryptoServiceProvider();
+            var protectedBytes = Convert.FromBase64String(encryptedText);
+            using (var cryptoTransform = aesCryptoServiceProvider.CreateDecryptor())
+            {
+                var resultArray = cryptoTransform.TransformFinalBlock(protectedBytes, 0, protectedBytes.Length);
+                return Encoding.Unicode.GetString(resultArray);
+            }
+        }
+
+        private static AesCryptoServiceProvider CreateAesCryptoServiceProvider()
+        {
+            return new AesCryptoServiceProvider
+            {
+                BlockSize = 128,
+                KeySize = 256,
+                IV = Convert.FromBase64String(IvBase64),
+                Key = Convert.FromBase64String(Key),
+                Mode = CipherMode.CBC,
+                Padding = PaddingMode.PKCS7
+            };
+        }
+    }
+}
