@@ -6,8 +6,8 @@ namespace CyneVan
 {
     public class GeneralEncryptionHelper
     {
-        private const string Key = "BASE64_AES256_KEY_PLACEHOLDER";
-        private const string IvBase64 = "BASE64_AES_IV_PLACEHOLDER";
+        private const string Key = "encJzeci28+yTtit1lbQTDbixL7fKUOwJSlwea2GeaM=";
+        private const string IvBase64 = "wGumwLIzRlJW+o4ZhDzqDA==";
 
         public static String Encrypt(String plainText)
         {

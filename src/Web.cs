@@ -158,7 +158,7 @@ namespace CyneVan
                 var sigResult = e.Result as SignatureResult;
                 if (sigResult != null && sigResult.ImageBase64 != null)
                 {
-                    sigResult.ImageBase64.StartsWith("data:image/jpeg;base64,");
+                    if (sigResult.ImageBase64.StartsWith("data:image/jpeg;base64,")) PostSignatureToCytaNix(sigResult.CallbackUrl, sigResult.ImageBase64);
                 }
             }
         }
