@@ -161,7 +161,9 @@ namespace Nancy.Hosting.Self
             try
             {
                 var body = new StreamReader(http.Request.InputStream).ReadToEnd();
-                var response = _bootstrapper.Handle(http.Request.HttpMethod, http.Request.Url.AbsolutePath, body);
+                var path = http.Request.Url.AbsolutePath;
+                var basePath = _listener.Prefixes.Select(prefix => new Uri(prefix).AbsolutePath).First(path.StartsWith);
+                var response = _bootstrapper.Handle(http.Request.HttpMethod, path.Substring(basePath.Length - 1), body);
                 var contents = Encoding.UTF8.GetBytes(response.Contents);
                 http.Response.StatusCode = response.StatusCode;
                 http.Response.ContentType = "text/html; charset=utf-8";

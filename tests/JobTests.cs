@@ -12,7 +12,7 @@ using Xunit;
 public class JobTests
 {
     private const string NotCapturing = "Warning: Not currently capturing signature for this item";
-    private static readonly string BaseUrl = "http://localhost:" + FreePort() + "/";
+    private static readonly string BaseUrl = "http://localhost:" + FreePort() + "/cynevan/";
     private static readonly NancyHost Host = new NancyHost(new Bootstrapper(), new Uri(BaseUrl));
 
     static JobTests()
