@@ -13,8 +13,8 @@ namespace CyneVan
     public class Web : NancyModule
     {
         public static Signature Signature { get; set; }
-        private BackgroundWorker _bgWorker = new BackgroundWorker();
-        private bool IsFirstStart = true;
+        private static BackgroundWorker _bgWorker = new BackgroundWorker();
+        private static bool IsFirstStart = true;
 
         public Web()
         {

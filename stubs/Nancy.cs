@@ -1,5 +1,4 @@
-// Stand-in for the Nancy web framework and its self host, which no registry here serves:
-// only the members this program calls, on System.Net.HttpListener and Newtonsoft.Json.
+// Stand-in for the Nancy web framework and its self host: the members called here, on HttpListener and Json.NET.
 using System;
 using System.Collections.Generic;
 using System.Dynamic;

@@ -1,5 +1,4 @@
-// Stand-in for the USB signature pad, a device these machines lack: one window on its own UI thread,
-// opened on first use, shows the pad's text, takes a signature drawn with the mouse, and has OK and Cancel.
+// Stand-in for the USB signature pad: a window on its own thread that shows text, takes a mouse-drawn signature, OK or Cancel.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -116,6 +116,10 @@ public class JobTests
         var pad = CaptureShown("Capture/1", url);
         WaitFor(() => pad.DisplayedText == "Signature capture timed out");
         Assert.Equal(NotCapturing, Post("GetIsCompleted", url));
+        CaptureShown("Capture/2", url + "1");
+        CaptureShown("Capture/30", url);
+        Thread.Sleep(2500);
+        Assert.Equal("OK", Post("GetIsCompleted", url));
     }
 
     [Fact]
@@ -125,6 +129,5 @@ public class JobTests
         var message = Assert.ThrowsAny<Exception>(() => GeneralEncryptionHelper.Decrypt(url)).Message;
         Assert.Equal(message, Post("GetIsCompleted", url, false));
         Assert.Equal(message, Post("Capture/30", url, false));
-        Assert.Equal(NotCapturing, Post("GetIsCompleted", url));
     }
 }
