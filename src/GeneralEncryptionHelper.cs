@@ -11,8 +11,8 @@ namespace CyneVan
 
         public static String Encrypt(String plainText)
         {
-            var aesCryptoServiceProvider = CreateAesCryptoServiceProvider();
             var clearBytes = Encoding.Unicode.GetBytes(plainText);
+            using (var aesCryptoServiceProvider = CreateAesCryptoServiceProvider())
             using (var cryptoTransform = aesCryptoServiceProvider.CreateEncryptor())
             {
                 return Convert.ToBase64String(cryptoTransform.TransformFinalBlock(clearBytes, 0, clearBytes.Length));
@@ -21,8 +21,8 @@ namespace CyneVan
 
         public static String Decrypt(String encryptedText)
         {
-            var aesCryptoServiceProvider = CreateAesCryptoServiceProvider();
             var protectedBytes = Convert.FromBase64String(encryptedText);
+            using (var aesCryptoServiceProvider = CreateAesCryptoServiceProvider())
             using (var cryptoTransform = aesCryptoServiceProvider.CreateDecryptor())
             {
                 var resultArray = cryptoTransform.TransformFinalBlock(protectedBytes, 0, protectedBytes.Length);

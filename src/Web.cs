@@ -34,13 +34,14 @@ namespace CyneVan
                 try
                 {
                     var url = GeneralEncryptionHelper.Decrypt(capture.Url);
-                    if (Signature == null || Signature.CallbackUrl != url) return "Warning: Not currently capturing signature for this item";
+                    var signature = Signature;
+                    if (signature == null || signature.CallbackUrl != url) return "Warning: Not currently capturing signature for this item";
 
-                    if (Signature != null && Signature.CallbackUrl == url && Signature.Completed)
+                    if (signature != null && signature.CallbackUrl == url && signature.Completed)
                     {
-                        if (Signature.CompletedOk)
+                        if (signature.CompletedOk)
                         {
-                            return Signature.ImageBase64;
+                            return signature.ImageBase64;
                         }
 
                         return "Warning: Signature capture was cancelled";
