@@ -136,7 +136,7 @@ namespace CyneVan
                 {
                     e.Result = new SignatureResult()
                     {
-                        CallbackUrl = (string)props.callbackUrl,
+                        CallbackUrl = props.callbackUrl,
                         ImageBase64 = Signature.ImageBase64
                     };
                     timer.Stop();
@@ -190,7 +190,7 @@ namespace CyneVan
                 using (var response = (HttpWebResponse)request.GetResponse())
                 using (var responseStreamReader = new StreamReader(response.GetResponseStream()))
                 {
-                    var webResponse = responseStreamReader.ReadToEnd();
+                    responseStreamReader.ReadToEnd();
                     return response.StatusCode == HttpStatusCode.Accepted;
                 }
             }
